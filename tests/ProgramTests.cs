@@ -7,11 +7,16 @@ using Xunit;
 
 namespace GenerateLicenseActivationRequest.Tests
 {
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         private const string RequestName = "Dark Energy For Adobe License Activation Request.WibuCmRaC";
 
         private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
 
         private string WriteStore()
         {

@@ -22,7 +22,7 @@ namespace CodeMeter
     public class CmAccess
     {
         [Flags]
-        public enum Option { None = 0, Subsystem = 1, Force = 2 }
+        public enum Option { Subsystem = 1, Force = 2 }
     }
 
     public class CmAccess2
