@@ -23,8 +23,7 @@ namespace GenerateLicenseActivationRequest
 
         private static string getDesktopDirectory()
         {
-            string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-            return path;
+            return System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
         }
 
         private static bool ApplyTemplate(string templateFile)
